@@ -19,3 +19,9 @@ public record LlmGenerateResponse(
     decimal Cost);
 
 public record LlmChatMessage(string Role, string Content);
+
+public record LlmChatRequest(
+    List<LlmChatMessage> Messages,
+    string? Model = null,
+    double Temperature = 0.7,
+    int MaxTokens = 2048);
