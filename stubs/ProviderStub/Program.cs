@@ -21,7 +21,7 @@ app.MapPost("/v1/audio/transcriptions", async (HttpRequest request) =>
         text,
         language = form["language"].ToString(),
         duration,
-        segments = new[] { new { text, start = 0.0, end = duration, avg_logprob = -loud } }
+        segments = new[] { new { avg_logprob = -loud } }
     });
 });
 
@@ -33,13 +33,12 @@ app.MapPost("/v1/chat/completions", (ChatRequest request) =>
     var prompt = request.messages.Sum(m => m.content.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length);
     return Results.Json(new
     {
-        model = request.model,
-        choices = new[] { new { index = 0, message = new { role = "assistant", content = string.Join(' ', words) }, finish_reason = "stop" } },
-        usage = new { prompt_tokens = prompt, completion_tokens = words.Length, total_tokens = prompt + words.Length }
+        choices = new[] { new { message = new { role = "assistant", content = string.Join(' ', words) } } },
+        usage = new { prompt_tokens = prompt, completion_tokens = words.Length }
     });
 });
 
 app.Run();
 
 record ChatMessage(string role, string content);
-record ChatRequest(string model, List<ChatMessage> messages, int? max_tokens);
+record ChatRequest(List<ChatMessage> messages, int? max_tokens);
