@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using DalvaDex.Api.Data;
@@ -6,6 +7,7 @@ using DalvaDex.Api.Services;
 
 namespace DalvaDex.Api.Controllers;
 
+[Authorize(Roles = "Admin")]
 [ApiController]
 [Route("api/[controller]")]
 public class AdminController : ControllerBase
@@ -81,7 +83,7 @@ public class AdminController : ControllerBase
             return BadRequest(new { Message = "ModelId와 ModelName은 필수 항목입니다." });
         }
 
-        var existing = await _db.ModelEndpoints.FirstOrDefaultAsync(m => m.ModelId == dto.ModelId);
+        var existing = await _db.ModelEndpoints.FirstOrDefaultAsync(m => m.ModelId == dto.ModelId.Trim());
         if (existing != null)
         {
             return Conflict(new { Message = "이미 존재하는 ModelId입니다." });

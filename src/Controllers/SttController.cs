@@ -7,6 +7,7 @@ using System.Text.Json;
 
 namespace DalvaDex.Api.Controllers
 {
+    [Authorize]
     [ApiController]
     [Route("api/[controller]")]
     public class SttController : ControllerBase

@@ -36,7 +36,7 @@ namespace DalvaDex.Api.Services
                 throw new InvalidOperationException("이미 등록된 이메일입니다.");
 
             var salt = RandomNumberGenerator.GetBytes(16);
-            var user = new User { Email = email, PasswordHash = $"{Convert.ToBase64String(salt)}.{Convert.ToBase64String(Hash(dto.Password, salt))}" };
+            var user = new User { Email = email, Role = email == _config["AdminEmail"] ? "Admin" : "User", PasswordHash = $"{Convert.ToBase64String(salt)}.{Convert.ToBase64String(Hash(dto.Password, salt))}" };
             _db.Users.Add(user);
             await _db.SaveChangesAsync();
             return CreateToken(user);

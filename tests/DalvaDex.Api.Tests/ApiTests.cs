@@ -33,10 +33,12 @@ public class ApiTests
     private static readonly WebApplicationFactory<Program> Factory = Start("Host=localhost;Database=dalvadex_test;Username=postgres;Password=postgres");
     private readonly HttpClient _http = Factory.CreateClient();
 
+    public ApiTests() => SignIn("admin@test").Wait();
+
     private static WebApplicationFactory<Program> Start(string conn)
     {
         using (var db = new AppDbContext(new DbContextOptionsBuilder<AppDbContext>().UseNpgsql(conn).Options)) db.Database.EnsureDeleted();
-        return new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseSetting("ConnectionStrings:Default", conn)
+        return new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseSetting("ConnectionStrings:Default", conn).UseSetting("AdminEmail", "admin@test")
             .ConfigureTestServices(s => s.ConfigureHttpClientDefaults(h => h.ConfigurePrimaryHttpMessageHandler(() => new Upstream()))));
     }
 
@@ -52,7 +54,7 @@ public class ApiTests
 
     private async Task SignIn(string email)
     {
-        await Call(OK, "POST", "api/auth/register", new { email, password = "pw" });
+        await _http.PostAsJsonAsync("api/auth/register", new { email, password = "pw" });
         var token = (await Call(OK, "POST", "api/auth/login", new { email, password = "pw" })).GetProperty("token").GetString();
         _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
     }
@@ -62,6 +64,8 @@ public class ApiTests
     {
         await SignIn("ann@test");
         Assert.Equal("ann@test", (await Call(OK, "GET", "api/auth/me")).GetProperty("email").GetString());
+        await Call(Forbidden, "GET", "api/admin/users");
+        await SignIn("admin@test");
         Assert.NotEqual(JsonValueKind.Null, Find(await Call(OK, "GET", "api/admin/users"), "email", "ann@test").GetProperty("lastLoginAt").ValueKind);
 
         await Call(Conflict, "POST", "api/auth/register", new { email = "ann@test", password = "x" });
@@ -70,21 +74,24 @@ public class ApiTests
         await Call(BadRequest, "POST", "api/auth/register", new { email = " ", password = "pw" });
         _http.DefaultRequestHeaders.Authorization = null;
         await Call(Unauthorized, "POST", "api/llm/generate", new { prompt = "hi" });
+        await Call(Unauthorized, "POST", "api/stt/transcribe", new { audioBase64 = "AA==" });
+        await Call(Unauthorized, "GET", "api/admin/users");
     }
 
     [Fact]
     public async Task Llm_GenerateAndChat_ChooseTheModelAndAreCosted()
     {
-        await SignIn("llm@test");
         await Call(OK, "POST", "api/admin/endpoints", new { modelId = "cheap", modelName = "C", provider = "p", endpointUrl = "http://up/chat", costPer1kPromptTokens = 1, costPer1kCompletionTokens = 2 });
         await Call(OK, "POST", "api/admin/endpoints", new { modelId = "dear", modelName = "D", provider = "p", endpointUrl = "http://up/chat", costPer1kPromptTokens = 10, costPer1kCompletionTokens = 20 });
+        var firstActive = (await Call(OK, "GET", "api/admin/endpoints")).EnumerateArray().First(e => e.GetProperty("isActive").GetBoolean());
+        await SignIn("llm@test");
 
         var generate = await Call(OK, "POST", "api/llm/generate", new { prompt = "hi", systemPrompt = "be brief", model = "cheap" });
         Assert.Equal(("cheap|2|2048|0.7", 2m), (generate.GetProperty("text").GetString(), generate.GetProperty("cost").GetDecimal()));
         var chat = await Call(OK, "POST", "api/llm/chat", new { model = "dear", maxTokens = 5, messages = new[] { new { role = "user", content = "a" }, new { role = "assistant", content = "b" }, new { role = "user", content = "c" } } });
         Assert.Equal(("dear|3|5|0.7", 20m), (chat.GetProperty("text").GetString(), chat.GetProperty("cost").GetDecimal()));
-        var firstActive = (await Call(OK, "GET", "api/admin/endpoints")).EnumerateArray().First(e => e.GetProperty("isActive").GetBoolean());
         Assert.Equal(firstActive.GetProperty("modelId").GetString(), (await Call(OK, "POST", "api/llm/generate", new { prompt = "hi" })).GetProperty("model").GetString());
+        await SignIn("admin@test");
 
         var usage = await Call(OK, "GET", "api/admin/usage");
         Assert.Equal(20m, Find(usage.GetProperty("models"), "modelId", "dear").GetProperty("totalCost").GetDecimal());
